@@ -1,0 +1,9 @@
+namespace AutoMapPins.Compat
+{
+    public enum MapDiscoveryRadiusSource
+    {
+        ConfigOnly,
+        AutoDetectSkillMod,
+        SpecificIntegration
+    }
+}
