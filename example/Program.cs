@@ -25,9 +25,10 @@ namespace Example
         {
             string config = "config", plugins = null, world = null;
             int server = 0, connect = 0;
-            for (int i = 0; i + 1 < args.Length; i += 2)
+            for (int i = 0; i < args.Length; i += 2)
             {
-                switch (args[i])
+                // An option without its value falls to the usage.
+                switch (i + 1 < args.Length ? args[i] : "")
                 {
                     case "--config": config = args[i + 1]; break;
                     case "--plugins": plugins = args[i + 1]; break;
@@ -106,6 +107,9 @@ namespace Example
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
+        /// <summary>A sprite's name, and its texture's size when it has one.</summary>
+        private static string Describe(Sprite sprite) => !sprite ? "-" : sprite.texture ? $"{sprite.name} {sprite.texture.width}x{sprite.texture.height}" : sprite.name;
+
         private static void Handle(string line)
         {
             var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -143,10 +147,14 @@ namespace Example
                 case "pins" when Minimap.instance:
                     var pins = Pins(Minimap.instance);
                     Console.WriteLine(pins.Count + " pins");
-                    foreach (var pin in pins) Console.WriteLine($"pin \"{pin.m_name}\" {pin.m_pos} {(pin.m_icon ? pin.m_icon.name : "-")}");
+                    foreach (var pin in pins) Console.WriteLine($"pin \"{pin.m_name}\" {pin.m_pos} {Describe(pin.m_icon)}");
+                    // The picker buttons: the Image that each selection overlay sits on.
+                    var map = Minimap.instance;
+                    var overlays = new[] { map.m_selectedIcon0, map.m_selectedIcon1, map.m_selectedIcon2, map.m_selectedIcon3, map.m_selectedIcon4, map.m_selectedIconDeath, map.m_selectedIconBoss };
+                    Console.WriteLine("picker: " + string.Join(", ", overlays.Select(o => Describe(o.transform.parent.GetComponent<UnityEngine.UI.Image>().sprite))));
                     return;
             }
-            if (!_console.TryRunCommand(line)) Console.WriteLine($"unknown: {line} (no player or minimap on a server; try {Verbs})");
+            if (!_console.TryRunCommand(line)) Console.WriteLine($"unknown: {line} (try {Verbs}; a server has no player or minimap)");
         }
     }
 }

@@ -117,9 +117,9 @@ public class Minimap : MonoBehaviour
     /// <summary>A picker button showing the type's icon, with the selection overlay as its child.</summary>
     private Image PickerButton(PinType type)
     {
-        var button = new GameObject("Button" + type);
+        var button = new GameObject("Button" + type, typeof(RectTransform));
         button.AddComponent<Image>().sprite = m_icons.First(icon => icon.m_name == type).m_icon;
-        var overlay = new GameObject("Selected" + type);
+        var overlay = new GameObject("Selected" + type, typeof(RectTransform));
         overlay.transform.parent = button.transform;
         return overlay.AddComponent<Image>();
     }

@@ -133,13 +133,14 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf { get; private set; }
 
-        public GameObject(string name) : this(name, true) { }
+        /// <summary>Naming RectTransform among the components gives a UI object.</summary>
+        public GameObject(string name, params Type[] components) : this(name, true, components.Contains(typeof(RectTransform))) { }
 
-        internal GameObject(string name, bool active)
+        internal GameObject(string name, bool active, bool rect = false)
         {
             this.name = name;
             activeSelf = active;
-            transform = new Transform { gameObject = this };
+            transform = rect ? new RectTransform { gameObject = this } : new Transform { gameObject = this };
             Components.Add(transform);
             Host.Frames.Scene.Add(this);
         }
