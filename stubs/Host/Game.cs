@@ -93,7 +93,7 @@ public class Minimap : MonoBehaviour
     public bool m_exploring = true;
     private readonly List<PinData> m_pins = new List<PinData>();
     private readonly HashSet<(int, int)> m_explored = new HashSet<(int, int)>();
-    private float m_exploreTimer;
+    private float m_nextExplore;
 
     private void Awake()
     {
@@ -126,9 +126,8 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
-        m_exploreTimer += Host.Frames.FrameSeconds;
-        if (m_exploreTimer < ExploreInterval || !m_exploring || !Player.m_localPlayer) return;
-        m_exploreTimer = 0f;
+        if (Time.time < m_nextExplore || !m_exploring || !Player.m_localPlayer) return;
+        m_nextExplore = Time.time + ExploreInterval;
         Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
     }
 
