@@ -98,6 +98,7 @@ public class Minimap : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_nextExplore = Time.time + ExploreInterval;
         foreach (PinType type in Enum.GetValues(typeof(PinType)))
             m_icons.Add(new SpriteData { m_name = type, m_icon = new Sprite { name = "game:" + type } });
         m_selectedIcon0 = PickerButton(PinType.Icon0);
