@@ -81,6 +81,7 @@ namespace BepInEx.Bootstrap
         public static void LoadPlugins(string folder)
         {
             PluginInfos.Clear();
+            var plugins = new List<(PluginInfo Info, Type Type)>();
             foreach (var path in Directory.GetFiles(folder, "*.dll").OrderBy(p => p, StringComparer.Ordinal))
             {
                 var name = AssemblyName.GetAssemblyName(path).Name;
@@ -92,14 +93,11 @@ namespace BepInEx.Bootstrap
                 {
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null) continue;
-                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = path };
+                    plugins.Add((PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = path }, type));
                 }
             }
-            foreach (var info in PluginInfos.Values.ToList())
-            {
-                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>()?.GUID == info.Metadata.GUID && typeof(BaseUnityPlugin).IsAssignableFrom(t))).First(t => t != null);
-                new GameObject(info.Metadata.GUID).AddComponent(type);
-            }
+            // Every plug-in is listed before the first one wakes.
+            foreach (var plugin in plugins) new GameObject(plugin.Info.Metadata.GUID).AddComponent(plugin.Type);
         }
     }
 }
