@@ -135,6 +135,8 @@ namespace AutoMapPins.Discovery
                     // while a bounded scan spans multiple frames.
                     if (!zdo.IsValid()) continue;
                     var position = zdo.GetPosition();
+                    // Objects above the detection height get no pin, as loaded ones get none.
+                    if (position.y > AutoMapPinsPlugin.MaxDetectionHeight.Value) continue;
                     float dx = position.x - center.x;
                     float dz = position.z - center.z;
                     // An exact horizontal circle test, because the sectors only bound the search
@@ -150,16 +152,16 @@ namespace AutoMapPins.Discovery
                     // Already picked pickables are skipped.
                     if (prefab.GetComponent<Pickable>() &&
                         zdo.GetBool(ZDOVars.s_picked, false)) continue;
-                    onCandidate(new Candidate(zdo.m_uid, name, position));
                     // Candidates already passed to onCandidate stay delivered when this cap stops
-                    // the scan.
-                    if (++candidatesFound >= MaximumCandidates)
+                    // the scan; it stops only when one more candidate is found.
+                    if (candidatesFound >= MaximumCandidates)
                     {
                         onComplete?.Invoke(new ScanStats(sectorsChecked, candidatesFound,
                             objectsExamined, true));
                         yield break;
                     }
-                    if (candidatesFound % CandidatesPerFrame == 0) yield return null;
+                    onCandidate(new Candidate(zdo.m_uid, name, position));
+                    if (++candidatesFound % CandidatesPerFrame == 0) yield return null;
                 }
                 if (sectorsChecked % SectorsPerFrame == 0) yield return null;
             }
