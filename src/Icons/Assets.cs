@@ -59,10 +59,12 @@ namespace AutoMapPins.Icons
         }
 
         /// <summary>
-        /// A custom icon of that name, else the built-in icon of that name, else null.
+        /// A custom icon of that name, else the built-in icon of that name, else null (also for a pin
+        /// without an icon).
         /// </summary>
         internal static Sprite GetPinSprite(string iconName)
         {
+            if (iconName == null) return null;
             if (_customIcons.TryGetValue(iconName, out var sprite)) return sprite;
             if (BuiltInIcons.TryGetValue(iconName, out sprite)) return sprite;
             if (!(Properties.Resources.ResourceManager.GetObject(iconName) is byte[] bytes)) return null;
