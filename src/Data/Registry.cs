@@ -26,8 +26,10 @@ namespace AutoMapPins.Data
                     .WithNamingConvention(CamelCaseNamingConvention.Instance)
                     .IgnoreUnmatchedProperties()
                     .Build();
-                ConfiguredPins = deserializer.Deserialize<Dictionary<string, Pin>>(File.ReadAllText(fileName))
-                    ?? new Dictionary<string, Pin>();
+                // An entry with no value ("Pickable_Stone:") reads as null and is left out.
+                ConfiguredPins = (deserializer.Deserialize<Dictionary<string, Pin>>(File.ReadAllText(fileName))
+                    ?? new Dictionary<string, Pin>()).Where(entry => entry.Value != null)
+                    .ToDictionary(entry => entry.Key, entry => entry.Value);
             }
             catch (Exception e)
             {
