@@ -57,9 +57,12 @@ namespace AutoMapPins.Model
         private int CompareTo(PositionedObject other)
         {
             var nameComparison = string.Compare(ObjectName, other.ObjectName, StringComparison.Ordinal);
-            // Name ties are broken by x alone, so same name and x compare as 0 whatever y and z
-            // are.
-            return nameComparison == 0 ? ObjectPosition.x.CompareTo(other.ObjectPosition.x) : nameComparison;
+            // Name ties are broken by x, then y, then z, so only equal objects compare as 0.
+            if (nameComparison != 0) return nameComparison;
+            var xComparison = ObjectPosition.x.CompareTo(other.ObjectPosition.x);
+            if (xComparison != 0) return xComparison;
+            var yComparison = ObjectPosition.y.CompareTo(other.ObjectPosition.y);
+            return yComparison != 0 ? yComparison : ObjectPosition.z.CompareTo(other.ObjectPosition.z);
         }
 
         public override string ToString()
