@@ -242,11 +242,12 @@ internal sealed class GeneratedPinNetworkService
             {
                 // The final batch may be partial or empty. With no stats it is reported as
                 // truncated.
-                SendBatch(world, peer, id, sequence, true, stats?.Truncated ?? true, batch);
+                if (SendBatch(world, peer, id, sequence, true, stats?.Truncated ?? true, batch))
+                    sent += batch.Count;
                 AutoMapPinsPlugin.Log.LogInfo(
                     $"remote generated-zone scan peer {clientId}: " +
                     $"sectors {stats?.Sectors ?? 0}, examined {stats?.Examined ?? 0}, " +
-                    $"candidates {stats?.Candidates ?? 0}, sent {sent + batch.Count}, " +
+                    $"candidates {stats?.Candidates ?? 0}, sent {sent}, " +
                     $"truncated {stats?.Truncated ?? true}");
             }
         }
