@@ -100,9 +100,13 @@ namespace AutoMapPins.Tests
         [Fact]
         public void PinNamingABuiltInIconShowsThatResource()
         {
-            using var host = new ExampleHost("RaspberryBush pickable 5 0 3\nPickable_Mushroom pickable 8 0 3\n",
-                "RaspberryBush: { name: R, icon: Berry, isActive: true }\nPickable_Mushroom: { name: M, icon: Mushroom48, isActive: true }\n");
+            using var host = new ExampleHost("RaspberryBush pickable 5 0 3\nPickable_Mushroom pickable 8 0 3\nPickable_Flint pickable 2 0 3\n",
+                "RaspberryBush: { name: R, icon: Berry, isActive: true }\nPickable_Mushroom: { name: M, icon: Mushroom48, isActive: true }\n" +
+                "Pickable_Flint: { name: F, isActive: true }\n");
             var output = host.Run("pins");
+            // A pin without an icon gets no sprite, once.
+            Assert.Contains("3 pins", output);
+            Assert.Contains("pin \"F\" (2.00, 0.00, 3.00) -", output);
             Assert.Contains("pin \"R\" (5.00, 0.00, 3.00) Berry 32x32", output);
             Assert.Contains("pin \"M\" (8.00, 0.00, 3.00) Mushroom48 48x48", output);
         }

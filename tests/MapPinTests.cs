@@ -40,7 +40,8 @@ namespace AutoMapPins.Tests
         [Fact]
         public void GeneratedZoneScanPinsDistantObjectsInsideTheRadiusOnly()
         {
-            const string world = "Pickable_Tin pickable 300 0 0\nPickable_Flint pickable 10 0 -4\n";
+            // The tin above MaxDetectionHeight gets no pin from the scan either.
+            const string world = "Pickable_Tin pickable 300 0 0\nPickable_Flint pickable 10 0 -4\nPickable_Tin pickable 200 1500 0\n";
             using (var host = new ExampleHost(world, settings: Radius(400)))
             {
                 var output = host.Run("pick 10 -4\nwait 20\npins\ngoto 2000 0\npins");
@@ -50,6 +51,10 @@ namespace AutoMapPins.Tests
             }
             using (var host = new ExampleHost(world, settings: Radius(100)))
                 Assert.Equal(new[] { "" }, PinLists(host.Run("pick 10 -4\nwait 20\npins")));
+            // Exactly as many candidates as the cap is a whole scan, not a truncated one.
+            var many = string.Concat(Enumerable.Range(0, 2000).Select(i => $"Pickable_Tin pickable {250 + i % 40} 0 {i / 40}\n"));
+            using (var host = new ExampleHost(many, settings: Radius(400)))
+                Assert.Contains("candidates 2000, new pins 2000, temporary pins 2000, truncated False", host.Run("wait 10"));
         }
 
         [Fact]
@@ -87,7 +92,7 @@ namespace AutoMapPins.Tests
         }
 
         [Fact]
-        public void PositionedObjectEqualsExactlyAndOrdersByNameThenX()
+        public void PositionedObjectEqualsExactlyAndOrdersByNameThenPosition()
         {
             var key = new PositionedObject("Tin", new Vector3(1f, 2f, 3f));
             var seen = new HashSet<PositionedObject> { key };
@@ -96,7 +101,9 @@ namespace AutoMapPins.Tests
             Assert.False(key.Equals(new PositionedObject("tin", new Vector3(1f, 2f, 3f))));
             Assert.False(key.Equals("Tin"));
 
-            Assert.Equal(0, key.CompareTo(new PositionedObject("Tin", new Vector3(1f, 9f, -9f))));
+            Assert.Equal(0, key.CompareTo(new PositionedObject("Tin", new Vector3(1f, 2f, 3f))));
+            Assert.True(key.CompareTo(new PositionedObject("Tin", new Vector3(1f, 9f, -9f))) < 0);
+            Assert.True(key.CompareTo(new PositionedObject("Tin", new Vector3(1f, 2f, 2f))) > 0);
             Assert.True(key.CompareTo(new PositionedObject("Tin", new Vector3(2f, 0f, 0f))) < 0);
             Assert.True(key.CompareTo(new PositionedObject("Flint", new Vector3(0f, 0f, 0f))) > 0);
             Assert.True(key.CompareTo(new PositionedObject("a", new Vector3(0f, 0f, 0f))) < 0);

@@ -18,7 +18,8 @@ namespace AutoMapPins.Tests
         [Fact]
         public void LoaderStartsThePluginAndWritesItsSettings()
         {
-            using var host = new ExampleHost("Pickable_Mushroom pickable 5 0 3\n");
+            // An entry with no value is left out, not a failed start.
+            using var host = new ExampleHost("Pickable_Mushroom pickable 5 0 3\n", "Pickable_Stone:\nPickable_Mushroom: { name: M, icon: Mushroom, isActive: true }\n");
             var output = host.Run("");
             Assert.Contains("[Info   :AutoMapPins] AutoMapPins loaded", output);
             var file = Path.Combine(host.ConfigPath, "AutoMapPins.cfg");
