@@ -14,7 +14,7 @@ internal sealed class GeneratedPinNetworkService
 {
     /// <summary>
     /// Message names carry a version suffix, and client and server must use identical strings.
-    /// Hello and HelloAck also carry the number 1, and both sides check it.
+    /// Hello and HelloAck also carry the protocol version, and both sides check it.
     /// </summary>
     private const string Hello = "AMP.GZP.Hello.1";
     private const string HelloAck = "AMP.GZP.HelloAck.1";
@@ -105,7 +105,7 @@ internal sealed class GeneratedPinNetworkService
         {
             _helloAttempts++;
             _nextHelloAt = Time.time + HelloRetryInterval;
-            _clientRpc.Invoke(Hello, new object[] { 1 });
+            _clientRpc.Invoke(Hello, new object[] { GeneratedPinWireProtocol.ProtocolVersion });
             if (_helloAttempts == MaximumHelloAttempts)
                 AutoMapPinsPlugin.Log.LogWarning(
                     "generated-zone server capability not yet confirmed; no scan until acknowledged");
@@ -122,7 +122,7 @@ internal sealed class GeneratedPinNetworkService
         if (_waiting || Time.time < _nextRequestAt ||
             !DiscoveryRadiusService.TryGetCurrentRadius(out var radius)) return;
         // The radius sent is capped at 1100, whatever the configured radius.
-        radius = Math.Min(radius, 1100f);
+        radius = Math.Min(radius, GeneratedZoneScanner.MaximumRadius);
         var player = Player.m_localPlayer;
         var center = player.transform.position;
         if (!GeneratedZoneScanner.ValidCenter(center)) return;
@@ -139,7 +139,7 @@ internal sealed class GeneratedPinNetworkService
         var packet = new ZPackage();
         // The field order (version, id, center, radius) must match the reads in OnRequest. The
         // server rejects any trailing bytes.
-        packet.Write(1);
+        packet.Write(GeneratedPinWireProtocol.ProtocolVersion);
         packet.Write(_requestId);
         packet.Write(center);
         packet.Write(radius);
@@ -160,8 +160,8 @@ internal sealed class GeneratedPinNetworkService
     private void OnHello(ZRpc rpc, int version)
     {
         if (!AutoMapPinsPlugin.DiscoverGeneratedZonePins.Value ||
-            version != 1 || ConnectedPeer(rpc) == null) return;
-        rpc.Invoke(HelloAck, new object[] { 1 });
+            version != GeneratedPinWireProtocol.ProtocolVersion || ConnectedPeer(rpc) == null) return;
+        rpc.Invoke(HelloAck, new object[] { GeneratedPinWireProtocol.ProtocolVersion });
     }
 
     private void OnHelloAck(ZRpc rpc, int version)
@@ -171,7 +171,7 @@ internal sealed class GeneratedPinNetworkService
         if (!ReferenceEquals(ZNet.instance, _world) || !ZNet.instance || ZNet.instance.IsServer() ||
             _serverPeer == null || !ReferenceEquals(rpc, _clientRpc) ||
             !ReferenceEquals(rpc, _serverPeer.m_rpc) || _helloAttempts == 0 ||
-            version != 1) return;
+            version != GeneratedPinWireProtocol.ProtocolVersion) return;
         if (!_supported)
             AutoMapPinsPlugin.Log.LogInfo("generated-zone dedicated server supports remote pin scans");
         _supported = true;
@@ -191,7 +191,7 @@ internal sealed class GeneratedPinNetworkService
         {
             packet.SetPos(0);
             version = packet.ReadInt();
-            if (version != 1) return;
+            if (version != GeneratedPinWireProtocol.ProtocolVersion) return;
             id = packet.ReadInt();
             center = packet.ReadVector3();
             radius = packet.ReadSingle();
@@ -213,7 +213,7 @@ internal sealed class GeneratedPinNetworkService
         // Scanning starts on a later frame, not inside the RPC callback.
         yield return null;
         var sequence = 0;
-        var batch = new List<GeneratedPinWireProtocol.Entry>(32);
+        var batch = new List<GeneratedPinWireProtocol.Entry>(GeneratedPinWireProtocol.MaximumBatchSize);
         GeneratedZoneScanner.ScanStats? stats = null;
         var sent = 0;
         try
@@ -223,7 +223,7 @@ internal sealed class GeneratedPinNetworkService
                 batch.Add(new GeneratedPinWireProtocol.Entry(candidate.Id, candidate.Name, candidate.Position));
                 // Entries go out in batches of 32. `sent` counts only the batches actually
                 // delivered.
-                if (batch.Count < 32) return;
+                if (batch.Count < GeneratedPinWireProtocol.MaximumBatchSize) return;
                 if (SendBatch(world, peer, id, sequence++, false, false, batch))
                     sent += batch.Count;
                 batch.Clear();

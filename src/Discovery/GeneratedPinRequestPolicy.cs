@@ -15,7 +15,7 @@ internal static class GeneratedPinRequestPolicy {
         // Set to the claimed centre even when validation fails.
         scanCenter = claimedCenter;
         if (requestId <= 0 || !IsFinite(requestedRadius) || requestedRadius <= 0f ||
-                requestedRadius > 1100f ||
+                requestedRadius > GeneratedZoneScanner.MaximumRadius ||
                 !GeneratedZoneScanner.ValidCenter(claimedCenter) ||
                 !GeneratedZoneScanner.ValidCenter(peerPosition)) return false;
         // The claimed centre must lie within 128 m of the peer's position in XZ. For example,

@@ -109,7 +109,7 @@ internal sealed class GeneratedPinResponseTracker {
     private bool _active;
 
     internal void Begin(int requestId, Vector3 origin, float radius) {
-        if (requestId <= 0 || !Valid(radius) || radius <= 0f || radius > 1100f ||
+        if (requestId <= 0 || !Valid(radius) || radius <= 0f || radius > GeneratedZoneScanner.MaximumRadius ||
                 !Valid(origin.x) || !Valid(origin.z)) {
             throw new System.ArgumentException("Invalid remote scan request");
         }
@@ -127,7 +127,7 @@ internal sealed class GeneratedPinResponseTracker {
         // Duplicate or out-of-order packets, and a running total above 2000 entries, are refused.
         if (!_active || requestId != _requestId || sequence != _nextSequence ||
                 truncated && !final || entries.Count > GeneratedPinWireProtocol.MaximumBatchSize ||
-                _received + entries.Count > 2000) {
+                _received + entries.Count > GeneratedZoneScanner.MaximumCandidates) {
             return false;
         }
         float limit = _radius * _radius;

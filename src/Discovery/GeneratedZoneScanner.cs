@@ -146,7 +146,7 @@ namespace AutoMapPins.Discovery
                     if (!prefab) continue;
                     string name = prefab.name;
                     // Validate before constructing a candidate or publishing.
-                    if (name.Length > 128 ||
+                    if (name.Length > GeneratedPinWireProtocol.MaximumPrefabNameLength ||
                         !Data.Registry.ConfiguredPins.TryGetValue(name, out var config) ||
                         !config.IsActive.GetValueOrDefault()) continue;
                     // Already picked pickables are skipped.
