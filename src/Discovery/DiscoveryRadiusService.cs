@@ -83,8 +83,7 @@ namespace AutoMapPins.Discovery
         {
             var player = Player.m_localPlayer;
             if (!player) return false;
-            float radius;
-            if (!TryGetEffectiveRadius(player, out radius)) return false;
+            if (!TryGetEffectiveRadius(player, out float radius)) return false;
 
             return Utils.DistanceXZ(player.transform.position, position) <= radius;
         }

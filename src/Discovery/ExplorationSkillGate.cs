@@ -28,10 +28,9 @@ namespace AutoMapPins.Discovery
         /// </summary>
         internal static bool IsUnlocked(Pin config)
         {
-            float level;
             return !config.SkillRequire.HasValue || config.SkillRequire.Value <= 0 ||
                 !Chainloader.PluginInfos.ContainsKey(ExplorationGuid) ||
-                (TryGetLevel(out level) && level >= config.SkillRequire.Value);
+                (TryGetLevel(out float level) && level >= config.SkillRequire.Value);
         }
 
         internal static void Tick()

@@ -151,7 +151,7 @@ internal sealed class GeneratedPinNetworkService
         var world = ZNet.instance;
         // Returns null when the world has changed or this side is not the server, so stale
         // callbacks are ignored.
-        if (!world || world != this._world || !world.IsServer()) return null;
+        if (!world || world != _world || !world.IsServer()) return null;
         foreach (var peer in world.GetPeers())
             if (peer.m_rpc == rpc && peer.IsReady() && rpc.IsConnected()) return peer;
         return null;
